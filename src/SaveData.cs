@@ -123,7 +123,7 @@ namespace SakatsukuLauncher
         }
 
         // value == null: 지움
-        public static void Set(Launcher launcher, uint id, string field, long? value, bool locked)
+        public static void Set(Launcher launcher, uint id, string field, long? value, bool locked = false)
         {
             // Load, change, save on every call. Removing first clears every existing line for this
             // id and field, duplicates included.

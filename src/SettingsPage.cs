@@ -207,7 +207,7 @@ namespace SakatsukuLauncher
                                 }
                                 Window.Toast("기본값으로 되돌렸습니다");
                                 Window.Refresh();
-                            }), icon: "\uE777", margin: new Thickness(0, 14, 8, 0)),
+                            }), glyph: "\uE777", margin: new Thickness(0, 14, 8, 0)),
                         Ui.Button("launcher.ini 열기", () =>
                         {
                             if (!File.Exists(Launcher.StatePath))
@@ -217,7 +217,7 @@ namespace SakatsukuLauncher
                             }
                             // Quoted so a path containing spaces reaches Notepad as one argument.
                             System.Diagnostics.Process.Start("notepad.exe", "\"" + Launcher.StatePath + "\"");
-                        }, icon: "\uE8E5", margin: new Thickness(0, 14, 0, 0)))));
+                        }, glyph: "\uE8E5", margin: new Thickness(0, 14, 0, 0)))));
         }
     }
 }

@@ -295,6 +295,17 @@ namespace SakatsukuLauncher
             return new Border { Style = Style("Chip"), Child = panel, HorizontalAlignment = HorizontalAlignment.Left };
         }
 
+        // 그림 파일을 메모리로 읽어 둔다 — 파일을 잠그지 않는다.
+        public static Image Picture(string path, double width)
+        {
+            var bitmap = new System.Windows.Media.Imaging.BitmapImage();
+            bitmap.BeginInit();
+            bitmap.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+            bitmap.UriSource = new Uri(path);
+            bitmap.EndInit();
+            return new Image { Source = bitmap, Width = width, Stretch = Stretch.Uniform };
+        }
+
         public static StackPanel Row(params UIElement[] children)
         {
             var panel = new StackPanel { Orientation = Orientation.Horizontal };
