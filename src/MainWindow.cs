@@ -17,17 +17,9 @@ namespace SakatsukuLauncher
         /// <summary>How the last run of the game ended, kept for the home page; null before one.</summary>
         public RunResult Result;
 
-        // 키, 옆 막대에 보일 이름, 아이콘 (Shots.Run과 같은 순서)
-        static readonly string[][] Tabs =
-        {
-            new[] { "home", "홈", "\uE80F" },
-            new[] { "settings", "설정", "\uE713" },
-            new[] { "controllers", "컨트롤러", "\uE7FC" },
-            new[] { "players", "선수", "\uE716" },
-            new[] { "lists", "목록", "\uE8FD" },
-        };
-
-        readonly Dictionary<string, IPage> pages;
+        // 옆 막대 차례대로: 키, 보일 이름, 아이콘 (Shots.Run과 같은 순서)
+        readonly List<string[]> tabs = new List<string[]>();
+        readonly Dictionary<string, IPage> pages = new Dictionary<string, IPage>();
         readonly StackPanel side = new StackPanel { Margin = new Thickness(12, 16, 12, 16) };
         readonly ContentControl content = new ContentControl();
         readonly TextBlock toastText = new TextBlock { Foreground = System.Windows.Media.Brushes.White, FontSize = 13, TextWrapping = TextWrapping.Wrap };
@@ -44,14 +36,14 @@ namespace SakatsukuLauncher
             MinWidth = 900;
             MinHeight = 560;
             Background = Ui.Brush("WindowBackground");
-            pages = new Dictionary<string, IPage>
-            {
-                { "home", new HomePage(this) },
-                { "settings", new SettingsPage(this) },
-                { "controllers", new ControllerPage(this) },
-                { "players", new PlayersPage(this) },
-                { "lists", new ListsPage(this) },
-            };
+            Add("home", "홈", "\uE80F", new HomePage(this));
+            Add("settings", "설정", "\uE713", new SettingsPage(this));
+            Add("controllers", "컨트롤러", "\uE7FC", new ControllerPage(this));
+            Add("saves", "세이브", "\uE74E", new SavesPage(this));
+            Add("players", "선수", "\uE716", new PlayersPage(this));
+            Add("lists", "목록", "\uE8FD", new ListsPage(this));
+            Add("logs", "로그", "\uE9F9", new LogsPage(this));
+            Add("tools", "도구", "\uE90F", new ToolsPage(this));
 
             // 잠깐 보였다가 저절로 사라지는 알림
             toast = new Border
@@ -77,10 +69,16 @@ namespace SakatsukuLauncher
             Navigate("home");
         }
 
+        void Add(string key, string label, string glyph, IPage page)
+        {
+            tabs.Add(new[] { key, label, glyph });
+            pages[key] = page;
+        }
+
         void DrawSide()
         {
             side.Children.Clear();
-            foreach (var tab in Tabs)
+            foreach (var tab in tabs)
             {
                 string key = tab[0];
                 var button = Ui.Button(tab[1], () => Navigate(key), key == current ? "AccentButton" : null, tab[2], new Thickness(0, 0, 0, 6));
