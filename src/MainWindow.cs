@@ -40,6 +40,7 @@ namespace SakatsukuLauncher
             Add("settings", "설정", "\uE713", new SettingsPage(this));
             Add("controllers", "컨트롤러", "\uE7FC", new ControllerPage(this));
             Add("saves", "세이브", "\uE74E", new SavesPage(this));
+            Add("cheats", "치트", "\uE945", new CheatsPage(this));
             Add("players", "선수", "\uE716", new PlayersPage(this));
             Add("lists", "목록", "\uE8FD", new ListsPage(this));
             Add("logs", "로그", "\uE9F9", new LogsPage(this));
