@@ -69,6 +69,10 @@ namespace SakatsukuLauncher.Tests
             }
         }
 
+    }
+
+    public class PcInfoTests
+    {
         [Fact]
         public void SizeAtItsBounds()
         {
