@@ -35,7 +35,8 @@ namespace SakatsukuLauncher
                 {
                     var head = Head(file);
                     var started = Regex.Match(head, @"# started: ([0-9-]+ [0-9:]+)");
-                    if (started.Success) DateTime.TryParse(started.Groups[1].Value, out info.Started);
+                    DateTime when;
+                    if (started.Success && DateTime.TryParse(started.Groups[1].Value, out when)) info.Started = when;
                     info.Safe = head.Contains("(safe settings)");
                     var tail = Tail(file, 4);
                     var code = Regex.Match(tail, @"# exit code: (-?[0-9]+)");

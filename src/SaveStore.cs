@@ -93,13 +93,14 @@ namespace SakatsukuLauncher
         // 백업으로 되돌린다. 되돌리기 전에 지금 상태부터 백업해 둔다
         public static void Restore(Launcher launcher, string backup)
         {
-            // The order matters: refuse while the game runs, snapshot the current saves, extract,
-            // and only then delete. A broken archive therefore fails before any save is removed.
+            // The order matters: refuse while the game runs, extract, snapshot the current saves,
+            // and only then delete. A broken archive therefore fails before any save is removed,
+            // and the snapshot's pruning can no longer delete the backup before it is read.
             if (Game.IsRunning) throw new InvalidOperationException("게임이 실행 중입니다. 게임을 끈 다음 복원해 주세요.");
-            // This makes no backup when there are no saves.
-            Backup(launcher, "before-restore");
             var tmp = Path.Combine(launcher.BackupsDir, "restore-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
             ZipFile.ExtractToDirectory(backup, tmp);
+            // This makes no backup when there are no saves.
+            Backup(launcher, "before-restore");
             Directory.CreateDirectory(launcher.SavesDir);
             // Only BLJM61064* folders are deleted, so other folders in SavesDir stay. The move
             // fails if a folder with the same name is still there.

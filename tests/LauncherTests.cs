@@ -124,10 +124,12 @@ namespace SakatsukuLauncher.Tests
                 port.Write(@"logs\launcher\saka-20261201-102030.log", "# Sakatsuku launcher log\r\n# started: 2026-12-01 10:20:30 (safe settings)\r\n# exe: x\r\nline\r\n" +
                     "# exit code: -1073741819 (0xC0000005)\r\n# play time: 01:02:03\r\n");
                 port.Write(@"logs\launcher\saka-20261202-080000.log", "# Sakatsuku launcher log\r\n# started: 2026-12-02 08:00:00\r\n# exe: x\r\nstill going\r\n");
+                string badDate = port.Write(@"logs\launcher\saka-20261130-000000.log", "# Sakatsuku launcher log\r\n# started: 2026-13-45 99:99:99\r\n");
                 port.Write(@"logs\launcher\other.log", "x");
 
                 var logs = Logs.List(dir);
-                Assert.Equal(2, logs.Count);
+                Assert.Equal(3, logs.Count);
+                Assert.Equal(File.GetCreationTime(badDate), logs[2].Started);
                 Assert.Equal(new DateTime(2026, 12, 2, 8, 0, 0), logs[0].Started);
                 Assert.False(logs[0].Safe);
                 Assert.Null(logs[0].ExitCode);

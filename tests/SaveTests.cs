@@ -52,6 +52,26 @@ namespace SakatsukuLauncher.Tests
         }
 
         [Fact]
+        public void RestoreBringsBackTheOldestOfTheKeptBackups()
+        {
+            using (var port = new Port())
+            {
+                port.Write(Saves + @"BLJM61064-SAVEDATA\MAIN00.DAT", "oldest");
+                string oldest = Path.Combine(port.Launcher.BackupsDir, "savedata-20260101-000000-auto.zip");
+                File.Move(SaveStore.Backup(port.Launcher, "manual"), oldest);
+                port.Write(@"gamedata\backups\savedata-20260102-000000-auto.zip", "newer");
+                port.Write(@"gamedata\backups\savedata-20260103-000000-auto.zip", "newer");
+                port.Launcher.SetSetting("BackupsToKeep", "3");
+                port.Write(Saves + @"BLJM61064-SAVEDATA\MAIN00.DAT", "current");
+
+                SaveStore.Restore(port.Launcher, oldest);
+
+                Assert.Equal("oldest", File.ReadAllText(Path.Combine(port.Launcher.SavesDir, "BLJM61064-SAVEDATA", "MAIN00.DAT")));
+                Assert.EndsWith("-before-restore.zip", SaveStore.Backups(port.Launcher)[0]);
+            }
+        }
+
+        [Fact]
         public void BackupKeepsOnlyTheNewestBackupsToKeep()
         {
             using (var port = new Port())
