@@ -440,9 +440,10 @@ namespace SakatsukuLauncher
                         PlayerEdits.Set(Launcher, id, field, v, lockBox.IsChecked == true);
                         Window.Toast(GameText.Name(names, id) + " · " + label + " = " + v +
                             (lockBox.IsChecked == true ? " (고정)" : " (한 번)"));
-                        // The list is reloaded so the roster's edit count shows the change.
+                        // The list is reloaded so the roster's edit count shows the change, and the
+                        // detail view is rebuilt so this row's unlock button follows the new edit.
                         edits = PlayerEdits.Load(Launcher);
-                        drawRoster();
+                        show(slot);
                     });
                     apply.Padding = new Thickness(8, 1, 8, 1);
                     var off = Ui.Button("해제", () =>
@@ -609,6 +610,7 @@ namespace SakatsukuLauncher
                     }
                     PlayerEdits.Save(Launcher, list);
                     Window.Toast(GameText.Name(names, id) + ": " + what + " 100 (고정)");
+                    edits = PlayerEdits.Load(Launcher);
                     show(slot);
                 };
                 Action<bool> lockAllEdits = locked =>
@@ -667,6 +669,7 @@ namespace SakatsukuLauncher
                         PlayerEdits.Save(Launcher, list);
                         Window.Toast("이 선수의 수정 " + own.Count + "개를 선수 " + copied + "명에게 적용");
                         edits = PlayerEdits.Load(Launcher);
+                        drawRoster();
                     }, margin: new Thickness(0, 8, 0, 0)));
                 detail.Children.Add(Ui.Card("한 번에", new UIElement[] { allRow, bulkRow,
                     Ui.Text("능력을 바꾸면 그 능력의 경험치도 게임 표의 값으로 맞춥니다 (게임의 능력 설정 함수와 같은 방식). 게임 최대는 능력·한계 100.", "Caption") }));

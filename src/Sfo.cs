@@ -153,6 +153,9 @@ namespace SakatsukuLauncher
             p.OutputDataReceived += sink;
             p.ErrorDataReceived += sink;
             p.Exited += delegate { OnExited(p, stream); };
+            // Exited can fire on a pool thread before Start returns, so OnExited's inputs are set first.
+            started = DateTime.Now;
+            safeMode = safe;
             try { p.Start(); }
             catch (Exception e) { stream.Dispose(); return "게임을 시작하지 못했습니다: " + e.Message; }
             p.BeginOutputReadLine();
@@ -160,10 +163,9 @@ namespace SakatsukuLauncher
 
             process = p;
             log = stream;
-            started = DateTime.Now;
-            safeMode = safe;
             flush = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
-            flush.Tick += delegate { lock (stream) stream.Flush(); };
+            // A tick can come after OnExited has disposed the stream and before its callback stops the timer.
+            flush.Tick += delegate { lock (stream) if (stream.BaseStream != null) stream.Flush(); };
             flush.Start();
             return null;
         }
