@@ -1,3 +1,8 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+
 namespace SakatsukuLauncher
 {
     /// <summary>
@@ -5,7 +10,7 @@ namespace SakatsukuLauncher
     /// </summary>
     public class ControllerPage : PageBase
     {
-        System.Windows.Threading.DispatcherTimer poll;
+        DispatcherTimer poll;
         string seen = "";
 
         public ControllerPage(MainWindow window) : base(window) {}
@@ -24,7 +29,7 @@ namespace SakatsukuLauncher
             base.Shown();
             if (poll == null)
             {
-                poll = new System.Windows.Threading.DispatcherTimer { Interval = System.TimeSpan.FromSeconds(1) };
+                poll = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
                 poll.Tick += delegate
                 {
                     string now = Connections();
@@ -38,9 +43,9 @@ namespace SakatsukuLauncher
 
         public override void Hidden() { if (poll != null) poll.Stop(); }
 
-        protected override System.Windows.FrameworkElement Build()
+        protected override FrameworkElement Build()
         {
-            var pads = new System.Windows.Controls.StackPanel();
+            var pads = new StackPanel();
             for (int i = 0; i < 4; i++)
             {
                 bool on = seen.Length == 4 && seen[i] == '1';
@@ -49,10 +54,10 @@ namespace SakatsukuLauncher
             }
             pads.Children.Add(Ui.Text("Xbox 호환 패드(XInput)를 씁니다. DualShock·DualSense는 Steam 입력이나 DS4Windows로 XInput 패드로 바꿔 연결하세요.", "Caption"));
 
-            var grid = new System.Windows.Controls.Grid();
-            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(150) });
-            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(190) });
-            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
+            var grid = new Grid();
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(150) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(190) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition());
             string[,] header = { { "PS3", "패드 (XInput)", "키보드 (1P, 패드 없을 때)" }, { "×", "A", "Z" }, { "○", "B", "X" },
                 { "□", "X", "A" }, { "△", "Y", "S" }, { "L1 / R1", "LB / RB", "Q / W" }, { "L2 / R2", "LT / RT", "1 / 2" },
                 { "L3 / R3", "스틱 누르기", "—" }, { "START", "Start (☰)", "Enter" }, { "SELECT", "Back (⧉)", "Tab" },
@@ -60,14 +65,14 @@ namespace SakatsukuLauncher
                 { "오른쪽 스틱", "오른쪽 스틱", "—" } };
             for (int r = 0; r < header.GetLength(0); r++)
             {
-                grid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = System.Windows.GridLength.Auto });
+                grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                 for (int c = 0; c < 3; c++)
                 {
                     var t = Ui.Text(header[r, c], r == 0 ? "Caption" : "Body");
-                    t.Margin = new System.Windows.Thickness(0, 0, 0, 8);
-                    if (r > 0 && c == 0) t.FontWeight = System.Windows.FontWeights.SemiBold;
-                    System.Windows.Controls.Grid.SetRow(t, r);
-                    System.Windows.Controls.Grid.SetColumn(t, c);
+                    t.Margin = new Thickness(0, 0, 0, 8);
+                    if (r > 0 && c == 0) t.FontWeight = FontWeights.SemiBold;
+                    Grid.SetRow(t, r);
+                    Grid.SetColumn(t, c);
                     grid.Children.Add(t);
                 }
             }

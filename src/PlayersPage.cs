@@ -392,7 +392,7 @@ namespace SakatsukuLauncher
                         (fix > 0 ? "  ·  수정 " + fix : "") +
                         (mults.Length > 0 ? "  ·  배수" + mults : ""),
                         () => show(capturedK), slot == selected ? "AccentButton" : null);
-                    btn.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left;
+                    btn.HorizontalContentAlignment = HorizontalAlignment.Left;
                     btn.Margin = new Thickness(0, 0, 0, 4);
                     roster.Children.Add(btn);
                 }

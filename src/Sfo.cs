@@ -102,7 +102,7 @@ namespace SakatsukuLauncher
     {
         readonly Launcher launcher;
         Process process;
-        System.IO.StreamWriter log;
+        StreamWriter log;
         string logPath;
         DateTime started;
         bool safeMode;
@@ -130,9 +130,9 @@ namespace SakatsukuLauncher
             {
                 WorkingDirectory = launcher.Dir, UseShellExecute = false, CreateNoWindow = true,
                 RedirectStandardOutput = true, RedirectStandardError = true,
-                StandardOutputEncoding = System.Text.Encoding.UTF8, StandardErrorEncoding = System.Text.Encoding.UTF8
+                StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8
             };
-            var stream = new StreamWriter(logPath, false, new System.Text.UTF8Encoding(false));
+            var stream = new StreamWriter(logPath, false, new UTF8Encoding(false));
             stream.WriteLine("# Sakatsuku launcher log");
             stream.WriteLine("# started: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + (safe ? " (safe settings)" : ""));
             stream.WriteLine("# exe: " + exe);
@@ -170,7 +170,7 @@ namespace SakatsukuLauncher
             return null;
         }
 
-        void OnExited(Process p, System.IO.StreamWriter stream)
+        void OnExited(Process p, StreamWriter stream)
         {
             p.WaitForExit();
             int code = p.ExitCode;

@@ -84,7 +84,7 @@ namespace SakatsukuLauncher
             var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(800) };
             timer.Tick += delegate
             {
-                if (i > 0) Save(window, System.IO.Path.Combine(dir, keys[i - 1] + ".png"));
+                if (i > 0) Save(window, Path.Combine(dir, keys[i - 1] + ".png"));
                 if (i == keys.Length)
                 {
                     timer.Stop();
