@@ -58,17 +58,17 @@ namespace SakatsukuLauncher
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(150) });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(190) });
             grid.ColumnDefinitions.Add(new ColumnDefinition());
-            string[,] header = { { "PS3", "패드 (XInput)", "키보드 (1P, 패드 없을 때)" }, { "×", "A", "Z" }, { "○", "B", "X" },
+            string[,] layout = { { "PS3", "패드 (XInput)", "키보드 (1P, 패드 없을 때)" }, { "×", "A", "Z" }, { "○", "B", "X" },
                 { "□", "X", "A" }, { "△", "Y", "S" }, { "L1 / R1", "LB / RB", "Q / W" }, { "L2 / R2", "LT / RT", "1 / 2" },
                 { "L3 / R3", "스틱 누르기", "—" }, { "START", "Start (☰)", "Enter" }, { "SELECT", "Back (⧉)", "Tab" },
                 { "방향 버튼", "방향 패드", "방향키" }, { "왼쪽 스틱", "왼쪽 스틱", "방향키 (같이 움직임)" },
                 { "오른쪽 스틱", "오른쪽 스틱", "—" } };
-            for (int r = 0; r < header.GetLength(0); r++)
+            for (int r = 0; r < layout.GetLength(0); r++)
             {
                 grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                 for (int c = 0; c < 3; c++)
                 {
-                    var t = Ui.Text(header[r, c], r == 0 ? "Caption" : "Body");
+                    var t = Ui.Text(layout[r, c], r == 0 ? "Caption" : "Body");
                     t.Margin = new Thickness(0, 0, 0, 8);
                     if (r > 0 && c == 0) t.FontWeight = FontWeights.SemiBold;
                     Grid.SetRow(t, r);

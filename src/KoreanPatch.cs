@@ -97,9 +97,9 @@ namespace SakatsukuLauncher
                         // The hdd0 copy is tried before bdvd.
                         foreach (var root in roots)
                         {
-                            var one = Path.Combine(root, p);
-                            if (!File.Exists(one)) continue;
-                            var current = File.ReadAllBytes(one);
+                            var source = Path.Combine(root, p);
+                            if (!File.Exists(source)) continue;
+                            var current = File.ReadAllBytes(source);
                             var currentSha = Hex(sha.ComputeHash(current));
                             // A source that already matches the target hash is copied unchanged.
                             if (currentSha == targetSha) { result = current; break; }   // 한글패치가 이미 입혀진 파일

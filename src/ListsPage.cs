@@ -224,9 +224,8 @@ namespace SakatsukuLauncher
             TextBox searchBox = new TextBox { Width = 220 };
 
             // 국적 고르기 — 번호가 많은 나라부터
-            Dictionary<int, int> nationOf2 = nationOf;
-            List<KeyValuePair<int, int>> countries = ids.Where(nationOf2.ContainsKey)
-                .GroupBy(i => nationOf2[i])
+            List<KeyValuePair<int, int>> countries = ids.Where(nationOf.ContainsKey)
+                .GroupBy(i => nationOf[i])
                 .OrderByDescending(g => g.Count())
                 .Select(g => new KeyValuePair<int, int>(g.Key, g.Count()))
                 .ToList();

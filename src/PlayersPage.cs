@@ -458,11 +458,11 @@ namespace SakatsukuLauncher
                     off.Padding = new Thickness(8, 1, 8, 1);
                     off.IsEnabled = ed != null;
                     var items = new UIElement[] { nameText, currentText, box, lockBox, apply, off };
-                    for (int i2 = 0; i2 < items.Length; i2++)
+                    for (int i = 0; i < items.Length; i++)
                     {
-                        Grid.SetColumn(items[i2], i2);
-                        if (items[i2] is FrameworkElement f) f.VerticalAlignment = VerticalAlignment.Center;
-                        row.Children.Add(items[i2]);
+                        Grid.SetColumn(items[i], i);
+                        if (items[i] is FrameworkElement f) f.VerticalAlignment = VerticalAlignment.Center;
+                        row.Children.Add(items[i]);
                     }
                     return row;
                 };
@@ -516,11 +516,11 @@ namespace SakatsukuLauncher
                         Ui.Text(ed != null ? "지금 x" + ed.Value : "전체 설정 따름", "Caption"),
                         box, apply, off
                     };
-                    for (int i2 = 0; i2 < rowItems.Length; i2++)
+                    for (int i = 0; i < rowItems.Length; i++)
                     {
-                        Grid.SetColumn(rowItems[i2], i2);
-                        if (rowItems[i2] is FrameworkElement fe) fe.VerticalAlignment = VerticalAlignment.Center;
-                        row.Children.Add(rowItems[i2]);
+                        Grid.SetColumn(rowItems[i], i);
+                        if (rowItems[i] is FrameworkElement fe) fe.VerticalAlignment = VerticalAlignment.Center;
+                        row.Children.Add(rowItems[i]);
                     }
                     mults.Children.Add(row);
                 }
@@ -559,11 +559,11 @@ namespace SakatsukuLauncher
                         Ui.Text("전부 (위 4가지 한 번에)", "Body"),
                         Ui.Text("", "Caption"), box, applyAll, offAll
                     };
-                    for (int i2 = 0; i2 < items.Length; i2++)
+                    for (int i = 0; i < items.Length; i++)
                     {
-                        Grid.SetColumn(items[i2], i2);
-                        if (items[i2] is FrameworkElement f) f.VerticalAlignment = VerticalAlignment.Center;
-                        row.Children.Add(items[i2]);
+                        Grid.SetColumn(items[i], i);
+                        if (items[i] is FrameworkElement f) f.VerticalAlignment = VerticalAlignment.Center;
+                        row.Children.Add(items[i]);
                     }
                     mults.Children.Add(row);
                 }
@@ -577,14 +577,14 @@ namespace SakatsukuLauncher
 
                 // 능력·포지션 적성·전술·포메이션 이해 (0~100)
                 var abGroups = new[] { "능력", "포지션 적성", "전술 이해", "포메이션 이해" };
-                // These are the group boundaries: group g covers abilities gAbilities[g] up to but
-                // not including gAbilities[g+1]. That gives 0–18, 19–29 (11, one per position),
+                // These are the group boundaries: group g covers abilities groupStarts[g] up to but
+                // not including groupStarts[g+1]. That gives 0–18, 19–29 (11, one per position),
                 // 30–37 and 38–45, for 46 in total. This matches the 46 in the bulk set below.
-                var gAbilities = new[] { 0, 19, 30, 38, 46 };
+                var groupStarts = new[] { 0, 19, 30, 38, 46 };
                 for (int g = 0; g < abGroups.Length; g++)
                 {
                     var group = new StackPanel();
-                    for (int a = gAbilities[g]; a < gAbilities[g + 1]; a++)
+                    for (int a = groupStarts[g]; a < groupStarts[g + 1]; a++)
                     {
                         // The current value is at offset 12+a and the limit at 59+a. For a=0, that
                         // is 12 and 59.

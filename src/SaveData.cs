@@ -208,9 +208,9 @@ namespace SakatsukuLauncher
 
         public static string SlotName(string path)
         {
-            string number = Path.GetFileNameWithoutExtension(path).ToUpperInvariant();
+            string name = Path.GetFileNameWithoutExtension(path).ToUpperInvariant();
             int value;
-            if (!number.StartsWith("MAIN") || !int.TryParse(number.Substring(4), out value))
+            if (!name.StartsWith("MAIN") || !int.TryParse(name.Substring(4), out value))
             {
                 return Path.GetFileName(path);
             }

@@ -67,8 +67,8 @@ namespace SakatsukuLauncher
             Directory.CreateDirectory(launcher.BackupsDir);
             // why goes into the file name as is, and Describe reads it back. Names have one-second
             // resolution, and Create mode fails if the file already exists.
-            var out_path = Path.Combine(launcher.BackupsDir, "savedata-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + why + ".zip");
-            using (var zip = ZipFile.Open(out_path, ZipArchiveMode.Create))
+            var path = Path.Combine(launcher.BackupsDir, "savedata-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + why + ".zip");
+            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
             {
                 foreach (var save in saves)
                 {
@@ -87,7 +87,7 @@ namespace SakatsukuLauncher
             // Pruning runs newest first and counts the backup just written.
             if (!int.TryParse(launcher.Setting("BackupsToKeep"), out keep) || keep < 1) keep = 10;
             foreach (var old in Backups(launcher).Skip(keep)) File.Delete(old);
-            return out_path;
+            return path;
         }
 
         // 백업으로 되돌린다. 되돌리기 전에 지금 상태부터 백업해 둔다

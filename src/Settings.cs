@@ -47,8 +47,8 @@ namespace SakatsukuLauncher
 
             bool cache = !safe && launcher.On("VertexCache");
             env["LD_VTX_CACHE"] = cache ? null : "0";
-            string bytes = launcher.Setting("VertexCacheMB");
-            env["LD_VTX_CACHE_MB"] = cache && bytes != Default("VertexCacheMB") ? bytes : null;
+            string megabytes = launcher.Setting("VertexCacheMB");
+            env["LD_VTX_CACHE_MB"] = cache && megabytes != Default("VertexCacheMB") ? megabytes : null;
 
             env["D3D12_VSYNC"] = launcher.On("VSync") ? null : "0";
             env["LD_SYNC_INTERVAL"] = launcher.On("VSync") && launcher.On("SyncHighRefresh") ? "auto" : null;
