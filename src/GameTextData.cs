@@ -395,7 +395,7 @@ public class LiveState {
     /// Slots 0-22 are the roster and 23 onward the youth block, each record 536 (0x218) bytes. For
     /// example, slot 25 starts at Youth + 1072.
     /// </summary>
-    private static uint SlotBase(int slot) { return slot < 23 ? Roster + 536u*(uint)slot : Youth + 536u*(uint)(slot-23); }
+    private static uint SlotBase(int slot) { return slot < 23 ? Roster + Record*(uint)slot : Youth + Record*(uint)(slot-23); }
     public uint PlayerId(int slot) { return Read(SlotBase(slot), 4); }
     public uint Player(int slot, int offset, int size) { return Read(SlotBase(slot) + (uint)offset, size); }
     private static ulong EditHash(byte[] bytes, int at, int count) {

@@ -243,7 +243,7 @@ namespace SakatsukuLauncher
                 int slot = s;   // 클로저가 한 칸만 잡는다
                 // Slot s sits at addr + stride*s and is read as 4 bytes. For example, coach slot 3
                 // (s = 2) is 0x00EE72A4 + 12*2 = 0x00EE72BC.
-                uint current = state != null ? (uint)state.Read(addr + stride * (uint)slot, 4) : 0;
+                uint current = state != null ? state.Read(addr + stride * (uint)slot, 4) : 0;
                 ListEdit pending = edits.FirstOrDefault(e => e.List == list && e.Slot == slot);
 
                 Grid row = new Grid { Margin = new Thickness(0, 2, 0, 2) };

@@ -227,8 +227,7 @@ namespace SakatsukuLauncher
                 Window.Toast(GameText.Name(names, id) + ": 플레이스타일·스킬 수정 해제 (지금 값은 그대로)");
                 changed();
             }, margin: new Thickness(0, 10, 8, 0));
-            var applyRow = Ui.Row(btnApply, lockBox, btnUnlock);
-            panel.Children.Add(applyRow);
+            panel.Children.Add(Ui.Row(btnApply, lockBox, btnUnlock));
             return Ui.Card("플레이스타일·스킬", panel,
                 Ui.Text("칸마다 스타일, 오리지널 스킬, 스킬 5개(종류·레벨). 스킬 종류 0은 빈칸. 적용하면 이 선수의 다섯 칸과 '쓰는 칸'을 한꺼번에 씁니다.", "Caption"));
         }
@@ -278,7 +277,7 @@ namespace SakatsukuLauncher
                     {
                         if (!LiveState.ValidPlayer(state.PlayerId(i))) continue;
                         members++;
-                        uint pos = state.Player(i, 5 + 511, 4);
+                        uint pos = state.Player(i, 516, 4);
                         if (pos <= 10) { each[pos]++; byPosition[pos == 0 ? 0 : pos <= 3 ? 1 : pos <= 7 ? 2 : 3]++; }
                     }
                     var header = Ui.Text(title + " " + members + "명 (" + slots + "칸)  " +
@@ -343,7 +342,7 @@ namespace SakatsukuLauncher
                     if (av != bv) return av ? -1 : 1;
                     int c = 0;
                     if (av && rosterSort == 1) c = string.CompareOrdinal(bareName(a), bareName(b));
-                    else if (av && rosterSort == 2) { int na = valueOf(nationOf, state.PlayerId(a)), nb = valueOf(nationOf, state.PlayerId(b)); c = na.CompareTo(nb); }
+                    else if (av && rosterSort == 2) c = valueOf(nationOf, state.PlayerId(a)).CompareTo(valueOf(nationOf, state.PlayerId(b)));
                     else if (av && rosterSort == 3) c = valueOf(gradeOf, state.PlayerId(b)).CompareTo(valueOf(gradeOf, state.PlayerId(a)));
                     else if (av && rosterSort == 4) c = state.Player(b, 5, 1).CompareTo(state.Player(a, 5, 1));
                     if (c == 0) c = a.CompareTo(b);
@@ -379,19 +378,17 @@ namespace SakatsukuLauncher
                         edits.Where(e => e.Id == id && PlayerEdits.IsMultiplier(e.Field))
                              .Select(e => " " + PlayerEdits.MultiplierShort(e.Field) + "x" + e.Value));
                     string num = slot >= 23 ? "유스 " + (slot - 22).ToString("00") : (slot + 1).ToString("00");
-                    // This is the same position word as 5 + 511 in the section counts.
+                    // This is the same position word as in the section counts.
                     uint pos = state.Player(slot, 516, 4);
                     string posName = pos <= 10 ? Positions[pos] : "?";
                     int nat = valueOf(nationOf, id), grade = valueOf(gradeOf, id);
-                    // Each button is bound to its own slot.
-                    int capturedK = slot;
                     var btn = Ui.Button(num + "  " + posName.PadRight(3) + "  " +
                         GameText.Name(names, id) + "  ·  " + Age(state, slot) +
                         (nat >= 0 ? "  ·  " + GameText.Name(nations, nat) : "") +
                         (grade >= 0 ? "  ·  등급 " + grade : "") +
                         (fix > 0 ? "  ·  수정 " + fix : "") +
                         (mults.Length > 0 ? "  ·  배수" + mults : ""),
-                        () => show(capturedK), slot == selected ? "AccentButton" : null);
+                        () => show(slot), slot == selected ? "AccentButton" : null);
                     btn.HorizontalContentAlignment = HorizontalAlignment.Left;
                     btn.Margin = new Thickness(0, 0, 0, 4);
                     roster.Children.Add(btn);

@@ -82,8 +82,7 @@ namespace SakatsukuLauncher
             foreach (string line in Cheats.Lines(FilePath(launcher)))
             {
                 // 줄 앞의 BOM을 덜어 냅니다.
-                string fields = line.TrimStart('\uFEFF');
-                string[] f = fields.Split('\t');
+                string[] f = line.TrimStart('\uFEFF').Split('\t');
                 uint id;
                 long value;
                 if (f.Length >= 3 && uint.TryParse(f[0], out id) && long.TryParse(f[2], out value))
@@ -98,9 +97,8 @@ namespace SakatsukuLauncher
             edits.RemoveAll(e => e.Field == "xs");
             foreach (PlayerEdit e in bonus)
             {
-                foreach (string key in new[] { "xp", "xh" })
+                foreach (string field in new[] { "xp", "xh" })
                 {
-                    var field = key;
                     // An xp or xh already present for the same player wins over the value copied
                     // from "xs".
                     if (!edits.Any(x => x.Id == e.Id && x.Field == field))

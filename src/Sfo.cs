@@ -137,8 +137,7 @@ namespace SakatsukuLauncher
             stream.WriteLine("# started: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + (safe ? " (safe settings)" : ""));
             stream.WriteLine("# exe: " + exe);
 
-            var env = Settings.Environment(launcher, safe);
-            foreach (var pair in env)
+            foreach (var pair in Settings.Environment(launcher, safe))
             {
                 if (pair.Value == null) info.EnvironmentVariables.Remove(pair.Key);
                 else { info.EnvironmentVariables[pair.Key] = pair.Value; stream.WriteLine("# " + pair.Key + "=" + pair.Value); }
